@@ -1,5 +1,4 @@
 using System.IO;
-using ReSeeder.Services.Engine;
 
 namespace ReSeeder.Models;
 

@@ -8,7 +8,6 @@ using ReSeeder.Models;
 using ReSeeder.Services;
 using ReSeeder.Services.Data;
 using ReSeeder.Services.Logging;
-using ReSeeder.Services.Parsing;
 using ReSeeder.Services.Scanning;
 using ReSeeder.Services.Seeding;
 using ReSeeder.Services.Updates;

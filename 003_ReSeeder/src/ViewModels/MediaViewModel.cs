@@ -5,7 +5,6 @@ using ReSeeder.Models;
 using ReSeeder.Services;
 using ReSeeder.Services.Data;
 using ReSeeder.Services.Logging;
-using ReSeeder.Services.Metadata;
 using ReSeeder.Services.Scanning;
 
 namespace ReSeeder.ViewModels;
