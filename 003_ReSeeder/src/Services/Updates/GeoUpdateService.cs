@@ -30,7 +30,7 @@ public static class GeoUpdateService
         Timeout = TimeSpan.FromMinutes(5),
     };
 
-    private const string BaseUrl    = "https://downloads.example/data/maxmind/";
+    private static string BaseUrl   => (Environment.GetEnvironmentVariable("RESEEDER_DOWNLOADS_URL") ?? "https://downloads.example/data/") + "maxmind/";
     private const string DateFile   = "geolite2_data.txt";
     private static readonly string[] DbFiles = ["GeoLite2-ASN.mmdb", "GeoLite2-City.mmdb"];
 

@@ -74,8 +74,9 @@ public static class ManifestService
         Encoder       = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
-    private const string ManifestUrl  = "https://downloads.example/data/reseeder/manifest.json";
-    private const string TrackersUrl  = "https://downloads.example/data/reseeder/trackers.json";
+    private static string DownloadsUrl => Environment.GetEnvironmentVariable("RESEEDER_DOWNLOADS_URL") ?? "https://downloads.example/data/";
+    private static string ManifestUrl  => DownloadsUrl + "reseeder/manifest.json";
+    private static string TrackersUrl  => DownloadsUrl + "reseeder/trackers.json";
     private const string ManifestFile = "manifest.json";
     private const string TrackersFile = "trackers.json";
 
