@@ -40,7 +40,7 @@ public sealed class SeedingService : IDisposable
         if (string.IsNullOrEmpty(torrent.InfoHash))
             throw new InvalidOperationException(LocalizationService.T("Log.SeedingNoInfoHash"));
 
-        var firstMatched = torrent.Contents.FirstOrDefault(c => c.IsMatched)
+        var firstMatched = torrent.Contents.FirstOrDefault(c => c.IsMatched && !c.MatchedMediaPath!.StartsWith(@"\\", StringComparison.Ordinal))
             ?? throw new InvalidOperationException(LocalizationService.T("Log.SeedingNoMatchedFiles"));
 
         var savePath = Path.Combine(Path.GetPathRoot(firstMatched.MatchedMediaPath) ?? "", RootFolder, torrent.InfoHash);
