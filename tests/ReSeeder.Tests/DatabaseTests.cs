@@ -1,5 +1,7 @@
 using ReSeeder.Models;
+using System.Security.Cryptography;
 using ReSeeder.Services.Data;
+using ReSeeder.Services.Logging;
 using ReSeeder.Services.Scanning;
 
 namespace ReSeeder.Tests;
@@ -194,5 +196,38 @@ public class DatabaseTests : IAsyncLifetime
         await _db.SaveSourceFolderAsync(new SourceFolder { Path = "/media", SourceType = SourceType.Media, FileCount = 5 });
         var f = Assert.Single(await _db.GetSourceFoldersAsync());
         Assert.Equal((folder.Id, SourceType.Media, 5), (f.Id, f.SourceType, f.FileCount));
+    }
+
+    [Fact]
+    public async Task Scanned_media_get_their_hashes_back_from_the_cache_only_when_the_first_16k_agree()
+    {
+        var dir = Directory.CreateTempSubdirectory("reseeder-hc-").FullName;
+        var content = RandomNumberGenerator.GetBytes(40_000);
+        var same = Path.Combine(dir, "film.mkv");
+        var changed = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "other")).FullName, "film.mkv");
+        File.WriteAllBytes(same, content);
+        content[10] ^= 0xFF;
+        File.WriteAllBytes(changed, content);
+
+        var cached = new MediaFile { FilePath = "/old/film.mkv", FileSize = 40_000 };
+        cached.Sha1_16k = Convert.ToHexString(SHA1.HashData(File.ReadAllBytes(same).AsSpan(0, 16384))).ToLowerInvariant();
+        cached.Sha1_32k = "h32k";
+        await _db.SaveHashCacheAsync(cached);
+        var scanned = new List<MediaFile>
+        {
+            new() { FilePath = same, FileSize = 40_000, MatchStatus = MatchStatus.New },
+            new() { FilePath = changed, FileSize = 40_000, MatchStatus = MatchStatus.New },
+        };
+        foreach (var m in scanned) await _db.SaveMediaFileAsync(m);
+
+        var restored = await new FileHashService(new LogService(), _db).RestoreHashesFromCacheAsync(scanned);
+
+        Assert.Equal(1, restored);
+        Assert.Equal((cached.Sha1_16k, "h32k"), (scanned[0].Sha1_16k, scanned[0].Sha1_32k));
+        Assert.False(scanned[1].HasHashes);
+        var stored = (await _db.GetAllMediaFilesAsync()).ToDictionary(m => m.FilePath);
+        Assert.Equal("h32k", stored[same].Sha1_32k);
+        Assert.Equal(File.GetLastWriteTimeUtc(same), stored[same].DateModified);
+        Assert.Null(stored[changed].Sha1_16k);
     }
 }
