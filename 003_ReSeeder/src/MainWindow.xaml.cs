@@ -75,10 +75,21 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             });
         };
 
-        vm.TorrentsVm.TrackerCounts.CollectionChanged += (_, _) => ScheduleTrackerItems(NavTorrents, "Torrents", vm.TorrentsVm.TrackerCounts);
+        vm.TorrentsVm.TrackerCounts.CollectionChanged += (_, _) =>
+        {
+            ScheduleTrackerItems(NavTorrents, "Torrents", vm.TorrentsVm.TrackerCounts);
+            vm.PasskeyVm.RefreshTrackerSubItems();
+        };
         vm.MediaVm.TrackerCounts.CollectionChanged += (_, _) => ScheduleTrackerItems(NavMedia, "Media", vm.MediaVm.TrackerCounts);
         RebuildTrackerItems(NavTorrents, "Torrents", vm.TorrentsVm.TrackerCounts);
         RebuildTrackerItems(NavMedia, "Media", vm.MediaVm.TrackerCounts);
+        vm.PasskeyVm.RefreshTrackerSubItems();
+
+        // Minimized with "Minimize to tray" on: Close() goes through App's Closing handler, which hides to the tray.
+        StateChanged += (_, _) =>
+        {
+            if (WindowState == WindowState.Minimized && App.SettingsService.MinimizeToTray) Close();
+        };
 
         NavTorrents.IsSelected = true;
     }

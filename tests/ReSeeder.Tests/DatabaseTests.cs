@@ -188,14 +188,16 @@ public class DatabaseTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Source_folders_are_kept_once_per_path()
+    public async Task Source_folders_are_kept_once_per_path_and_type()
     {
-        var folder = new SourceFolder { Path = "/media", SourceType = SourceType.Media, FileCount = 3 };
-        await _db.SaveSourceFolderAsync(folder);
-        folder.FileCount = 5;
-        await _db.SaveSourceFolderAsync(new SourceFolder { Path = "/media", SourceType = SourceType.Media, FileCount = 5 });
-        var f = Assert.Single(await _db.GetSourceFoldersAsync());
-        Assert.Equal((folder.Id, SourceType.Media, 5), (f.Id, f.SourceType, f.FileCount));
+        var media = new SourceFolder { Path = "/downloads", SourceType = SourceType.Media, FileCount = 3 };
+        var torrents = new SourceFolder { Path = "/downloads", SourceType = SourceType.Torrent, FileCount = 2 };
+        await _db.SaveSourceFolderAsync(torrents);
+        await _db.SaveSourceFolderAsync(media);
+        await _db.SaveSourceFolderAsync(new SourceFolder { Path = "/downloads", SourceType = SourceType.Media, FileCount = 5 });
+        var folders = await _db.GetSourceFoldersAsync();
+        Assert.Equal([(torrents.Id, SourceType.Torrent, 2), (media.Id, SourceType.Media, 5)],
+            folders.Select(f => (f.Id, f.SourceType, f.FileCount)));
     }
 
     [Fact]

@@ -10,12 +10,14 @@ public sealed class FolderWatcherService : IDisposable
 {
     private const int DebounceMs = 2000;
     private const string TorrentPattern = "*.torrent";
+    private const FileAttributes ScanSkips = FileAttributes.Hidden | FileAttributes.System;
 
     private readonly MainViewModel _main;
     private readonly object _lock = new();
     private readonly Dictionary<string, FileSystemWatcher> _watchers = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _pendingTorrents = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _pendingMedia = new(StringComparer.OrdinalIgnoreCase);
+    // path -> watched root it was seen under
+    private readonly Dictionary<string, string> _pendingTorrents = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _pendingMedia = new(StringComparer.OrdinalIgnoreCase);
     private readonly System.Threading.Timer _timer;
     private bool _disposed;
 
@@ -45,8 +47,8 @@ public sealed class FolderWatcherService : IDisposable
                     IncludeSubdirectories = true,
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName,
                 };
-                watcher.Created += (_, e) => Enqueue(e.FullPath, isTorrent);
-                watcher.Renamed += (_, e) => Enqueue(e.FullPath, isTorrent);
+                watcher.Created += (_, e) => Enqueue(folder.Path, e.FullPath, isTorrent);
+                watcher.Renamed += (_, e) => Enqueue(folder.Path, e.FullPath, isTorrent);
                 watcher.Error += (_, e) => DebugLog.Write($"[Watcher] {folder.Path}: {e.GetException().Message}");
                 watcher.EnableRaisingEvents = true;
                 _watchers[key] = watcher;
@@ -59,19 +61,19 @@ public sealed class FolderWatcherService : IDisposable
         }
     }
 
-    private void Enqueue(string path, bool isTorrent)
+    private void Enqueue(string root, string path, bool isTorrent)
     {
         lock (_lock)
         {
             if (_disposed) return;
-            (isTorrent ? _pendingTorrents : _pendingMedia).Add(path);
+            (isTorrent ? _pendingTorrents : _pendingMedia)[path] = root;
             _timer.Change(DebounceMs, Timeout.Infinite);
         }
     }
 
     private void Flush()
     {
-        List<string> torrentPaths, mediaPaths;
+        List<KeyValuePair<string, string>> torrentPaths, mediaPaths;
         lock (_lock)
         {
             if (_disposed) return;
@@ -89,8 +91,8 @@ public sealed class FolderWatcherService : IDisposable
             lock (_lock)
             {
                 if (_disposed) return;
-                _pendingTorrents.UnionWith(torrentsBusy);
-                _pendingMedia.UnionWith(mediaBusy);
+                foreach (var (path, root) in torrentsBusy) _pendingTorrents[path] = root;
+                foreach (var (path, root) in mediaBusy) _pendingMedia[path] = root;
                 _timer.Change(DebounceMs, Timeout.Infinite);
             }
         }
@@ -111,24 +113,26 @@ public sealed class FolderWatcherService : IDisposable
         });
     }
 
-    /// <summary>Files ready to add (directories expanded), and files still being written.</summary>
-    private static (List<string> ready, List<string> busy) Expand(List<string> paths, string pattern)
+    /// <summary>Files ready to add (directories expanded), and files still being written (with their root).
+    /// Like the scan, skips hidden and system entries below the watched root.</summary>
+    private static (List<string> ready, List<KeyValuePair<string, string>> busy) Expand(List<KeyValuePair<string, string>> paths, string pattern)
     {
         var ready = new List<string>();
-        var busy = new List<string>();
+        var busy = new List<KeyValuePair<string, string>>();
         var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
-        foreach (var path in paths)
+        foreach (var (path, root) in paths)
         {
             try
             {
+                if (IsSkippedByScan(root, path)) continue;
                 if (Directory.Exists(path))
                 {
                     foreach (var file in Directory.EnumerateFiles(path, pattern, options))
-                        (IsWritten(file) ? ready : busy).Add(file);
+                        if (IsWritten(file)) ready.Add(file); else busy.Add(new(file, root));
                 }
                 else if (File.Exists(path) && FileSystemNameMatches(pattern, path))
                 {
-                    (IsWritten(path) ? ready : busy).Add(path);
+                    if (IsWritten(path)) ready.Add(path); else busy.Add(new(path, root));
                 }
             }
             catch (Exception ex)
@@ -137,6 +141,16 @@ public sealed class FolderWatcherService : IDisposable
             }
         }
         return (ready, busy);
+    }
+
+    /// <summary>True when the path or a folder between it and the watched root is hidden or system.</summary>
+    private static bool IsSkippedByScan(string root, string path)
+    {
+        for (string? p = path; p != null && p.Length > root.Length; p = Path.GetDirectoryName(p))
+        {
+            if (Path.Exists(p) && (File.GetAttributes(p) & ScanSkips) != 0) return true;
+        }
+        return false;
     }
 
     private static bool FileSystemNameMatches(string pattern, string path) =>

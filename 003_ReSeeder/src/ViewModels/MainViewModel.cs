@@ -1199,7 +1199,7 @@ public class MainViewModel : ViewModelBase
 
     public void UpdateToolbarState()
     {
-        CanMatch = SourcesVm.TorrentFolders.Count > 0 || SourcesVm.MediaFolders.Count > 0;
+        CanMatch = SourcesVm.TorrentFolders.Count > 0 || SourcesVm.MediaFolders.Count > 0 || TorrentsVm.AllTorrents.Count > 0 || MediaVm.AllMediaFiles.Count > 0;
 
         // B4: Compute button states from current data (state-based)
         // Check whether torrents matching page selection can be seeded

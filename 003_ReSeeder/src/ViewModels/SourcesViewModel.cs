@@ -210,7 +210,11 @@ public class SourcesViewModel : ViewModelBase
             folder.TotalSize = files.Sum(f => sizeByPath.GetValueOrDefault(f));
             await _db.SaveSourceFolderAsync(folder);
             var index = folders.IndexOf(folder);
-            if (index >= 0) folders[index] = folder;
+            if (index >= 0)
+            {
+                folders.RemoveAt(index);
+                folders.Insert(index, folder);
+            }
 
             if (token.IsCancellationRequested)
                 _log.Warn(LocalizationService.T("Log.ScanCancelled", folder.Path, added));

@@ -44,7 +44,7 @@ public class StatisticsViewModel : ViewModelBase
         {
             TotalUploadedAllTime = torrents.Sum(t => t.TotalUploaded),
             TotalUploadedSession = main.SessionUploaded,
-            CurrentSpeed = main.CurrentUploadSpeed,
+            CurrentSpeed = snapshots.Sum(s => s.UploadSpeed),
             MaxSpeed = main.MaxUploadSpeed,
             AverageSpeed = main.AverageUploadSpeed,
             ActiveSeedCount = main.SeedingVm.ActiveCount,
@@ -53,6 +53,7 @@ public class StatisticsViewModel : ViewModelBase
             TotalMediaCount = media.Count,
             SuccessMatchCount = media.Count(m => m.MatchStatus == MatchStatus.Matched),
             ConnectedPeers = snapshots.Sum(s => s.PeerCount),
+            MaxPeers = App.SettingsService.MaxGlobalConnections,
             SessionTime = DateTime.Now - process.StartTime,
             TopTorrentName = topTorrent == null ? null : topTorrent.TorrentName ?? topTorrent.FileName,
             TopTrackerName = topTracker?.Key,

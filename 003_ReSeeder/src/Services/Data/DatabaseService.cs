@@ -38,12 +38,13 @@ public sealed class DatabaseService : IDisposable
                 value TEXT);
             CREATE TABLE IF NOT EXISTS source_folders (
                 id INTEGER PRIMARY KEY AUTOINCREMENT,
-                path TEXT NOT NULL UNIQUE,
+                path TEXT NOT NULL,
                 source_type INTEGER NOT NULL,
                 file_count INTEGER NOT NULL DEFAULT 0,
                 indexed_file_count INTEGER NOT NULL DEFAULT 0,
                 total_size INTEGER NOT NULL DEFAULT 0,
-                added_at TEXT);
+                added_at TEXT,
+                UNIQUE (path, source_type));
             CREATE TABLE IF NOT EXISTS torrent_files (
                 id INTEGER PRIMARY KEY AUTOINCREMENT,
                 file_path TEXT NOT NULL UNIQUE,
@@ -140,15 +141,15 @@ public sealed class DatabaseService : IDisposable
                 AddedAt = GetDate(r, 6),
             });
 
-    /// <summary>Inserts the folder (unique by Path) or updates its counts; sets folder.Id.</summary>
+    /// <summary>Inserts the folder (unique by Path and SourceType) or updates its counts; sets folder.Id.</summary>
     public async Task SaveSourceFolderAsync(SourceFolder folder)
     {
         await using var conn = await OpenAsync();
         await using var cmd = Command(conn, """
             INSERT INTO source_folders (path, source_type, file_count, indexed_file_count, total_size, added_at)
             VALUES (@path, @type, @count, @indexed, @size, @added)
-            ON CONFLICT(path) DO UPDATE SET
-                source_type = excluded.source_type, file_count = excluded.file_count,
+            ON CONFLICT(path, source_type) DO UPDATE SET
+                file_count = excluded.file_count,
                 indexed_file_count = excluded.indexed_file_count, total_size = excluded.total_size
             RETURNING id, added_at
             """,

@@ -12,6 +12,8 @@ public sealed class SeedingService : IDisposable
     private readonly TorrentSessionConfig _config;
     private readonly TorrentSession _session;
     private readonly Dictionary<string, (TorrentId Id, TorrentFile Torrent)> _torrents = new(StringComparer.OrdinalIgnoreCase);
+    // per info-hash: what the torrent uploaded before it was last stopped (the engine's counter restarts when it is added again)
+    private readonly Dictionary<string, long> _stoppedUploaded = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _lock = new();
     private int _maxConnectionsPerTorrent;
     private System.Threading.Timer? _diagnosticsTimer;
@@ -54,7 +56,7 @@ public sealed class SeedingService : IDisposable
         for (int i = 0; i < torrent.Contents.Count; i++)
         {
             renamed[i] = torrent.Contents[i].RelativePath;
-            priorities[i] = torrent.Contents[i].IsMatched ? 4 : 0;
+            priorities[i] = File.Exists(Path.Combine(savePath, torrent.Contents[i].RelativePath)) ? 4 : 0;
         }
 
         lock (_lock)
@@ -82,7 +84,7 @@ public sealed class SeedingService : IDisposable
             if (!_torrents.TryGetValue(infoHash, out var entry))
                 return 0;
 
-            var uploaded = _session.GetTorrentStatus(entry.Id).TotalUpload;
+            var uploaded = KeepUploaded(infoHash, entry.Id);
             _session.RemoveTorrent(entry.Id);
             _torrents.Remove(infoHash);
             DebugLog.Write($"[SEED] Removed {infoHash} uploaded={uploaded}");
@@ -94,12 +96,18 @@ public sealed class SeedingService : IDisposable
     {
         lock (_lock)
         {
-            foreach (var entry in _torrents.Values)
+            foreach (var (hash, entry) in _torrents)
+            {
+                KeepUploaded(hash, entry.Id);
                 _session.RemoveTorrent(entry.Id);
+            }
             DebugLog.Write($"[SEED] Removed all ({_torrents.Count})");
             _torrents.Clear();
         }
     }
+
+    private long KeepUploaded(string infoHash, TorrentId id) =>
+        _stoppedUploaded[infoHash] = _stoppedUploaded.GetValueOrDefault(infoHash) + _session.GetTorrentStatus(id).TotalUpload;
 
     public bool IsSeeding(string? infoHash)
     {
@@ -118,7 +126,7 @@ public sealed class SeedingService : IDisposable
                     hashById[s.Id],
                     ToSeedingStatus(s.State),
                     s.UploadRate,
-                    s.TotalUpload,
+                    _stoppedUploaded.GetValueOrDefault(hashById[s.Id]) + s.TotalUpload,
                     s.NumPeers,
                     s.Progress))
                 .ToList();
