@@ -76,10 +76,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         };
 
         vm.TorrentsVm.TrackerCounts.CollectionChanged += (_, _) =>
-        {
-            ScheduleTrackerItems(NavTorrents, "Torrents", vm.TorrentsVm.TrackerCounts);
-            vm.PasskeyVm.RefreshTrackerSubItems();
-        };
+            ScheduleTrackerItems(NavTorrents, "Torrents", vm.TorrentsVm.TrackerCounts, vm.PasskeyVm.RefreshTrackerSubItems);
         vm.MediaVm.TrackerCounts.CollectionChanged += (_, _) => ScheduleTrackerItems(NavMedia, "Media", vm.MediaVm.TrackerCounts);
         RebuildTrackerItems(NavTorrents, "Torrents", vm.TorrentsVm.TrackerCounts);
         RebuildTrackerItems(NavMedia, "Media", vm.MediaVm.TrackerCounts);
@@ -146,13 +143,14 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             await _vm.StatisticsVm.RefreshAsync();
     }
 
-    private void ScheduleTrackerItems(TreeViewItem parent, string page, IEnumerable<TrackerCount> counts)
+    private void ScheduleTrackerItems(TreeViewItem parent, string page, IEnumerable<TrackerCount> counts, Action? afterRebuild = null)
     {
         if (!_pendingTrackerRebuilds.Add(page)) return;
         Dispatcher.BeginInvoke(() =>
         {
             _pendingTrackerRebuilds.Remove(page);
             RebuildTrackerItems(parent, page, counts);
+            afterRebuild?.Invoke();
         });
     }
 
