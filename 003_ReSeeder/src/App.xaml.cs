@@ -414,7 +414,7 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         DebugLog.Write("OnExit START");
         try
@@ -432,7 +432,7 @@ public partial class App : Application
 
             var torrents = MainViewModel?.TorrentsVm?.AllTorrents;
             if (torrents != null && DatabaseService != null)
-                await DatabaseService.SaveUploadStatsForTorrentsAsync(torrents);
+                Task.Run(() => DatabaseService.SaveUploadStatsForTorrentsAsync(torrents)).GetAwaiter().GetResult();
 
             if (_trayIcon != null)
             {

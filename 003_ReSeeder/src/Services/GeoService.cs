@@ -23,10 +23,13 @@ public sealed class GeoService : IDisposable
     /// <summary>Открывает базы данных (однократно).</summary>
     public void Initialize(LogService log)
     {
-        if (_initialized) return;
-        _initialized = true;
-        _log = log;
-        OpenReaders(warnIfMissing: true);
+        lock (_lock)
+        {
+            if (_initialized) return;
+            _log = log;
+            OpenReaders(warnIfMissing: true);
+            _initialized = true;
+        }
     }
 
     /// <summary>
@@ -89,31 +92,34 @@ public sealed class GeoService : IDisposable
         string city    = "";
         string isp     = "";
 
-        if (_cityReader is not null)
+        lock (_lock)
         {
-            try
+            if (_cityReader is not null)
             {
-                if (_cityReader.TryCity(ip, out var resp))
+                try
                 {
-                    country = resp?.Country?.Names?.GetValueOrDefault("ru")
-                           ?? resp?.Country?.Names?.GetValueOrDefault("en")
-                           ?? resp?.Country?.IsoCode ?? "";
-                    city    = resp?.City?.Names?.GetValueOrDefault("ru")
-                           ?? resp?.City?.Names?.GetValueOrDefault("en")
-                           ?? "";
+                    if (_cityReader.TryCity(ip, out var resp))
+                    {
+                        country = resp?.Country?.Names?.GetValueOrDefault("ru")
+                               ?? resp?.Country?.Names?.GetValueOrDefault("en")
+                               ?? resp?.Country?.IsoCode ?? "";
+                        city    = resp?.City?.Names?.GetValueOrDefault("ru")
+                               ?? resp?.City?.Names?.GetValueOrDefault("en")
+                               ?? "";
+                    }
                 }
+                catch { }
             }
-            catch { }
-        }
 
-        if (_asnReader is not null)
-        {
-            try
+            if (_asnReader is not null)
             {
-                if (_asnReader.TryAsn(ip, out var asn))
-                    isp = asn?.AutonomousSystemOrganization ?? "";
+                try
+                {
+                    if (_asnReader.TryAsn(ip, out var asn))
+                        isp = asn?.AutonomousSystemOrganization ?? "";
+                }
+                catch { }
             }
-            catch { }
         }
 
         return (country, city, isp);

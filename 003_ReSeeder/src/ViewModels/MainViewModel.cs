@@ -535,6 +535,7 @@ public class MainViewModel : ViewModelBase
         catch (Exception ex)
         {
             DebugLog.Write($"ExecuteMatch EXCEPTION: {ex}");
+            _log.Error(LocalizationService.T("Log.MatchError", ex.Message));
         }
         finally
         {
@@ -704,6 +705,13 @@ public class MainViewModel : ViewModelBase
                     {
                         App.SeedingService.StartSeeding(torrent, checkFiles: true);
                         torrent.SeedingStatus = SeedingStatus.Seeding;
+                        if (ct.IsCancellationRequested)
+                        {
+                            // Stop was pressed while this torrent was starting: its stop pass may have missed it
+                            App.SeedingService.StopSeeding(torrent.InfoHash!);
+                            torrent.SeedingStatus = SeedingStatus.Paused;
+                            break;
+                        }
                         started++;
                     }
                     catch (Exception ex)

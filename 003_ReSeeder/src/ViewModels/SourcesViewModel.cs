@@ -141,7 +141,11 @@ public class SourcesViewModel : ViewModelBase
         };
         if (dialog.ShowDialog() != true) return;
         try { await AddTorrentFilesAsync(dialog.FileNames); }
-        catch (Exception ex) { DebugLog.Write($"AddTorrentFiles EXCEPTION: {ex}"); }
+        catch (Exception ex)
+        {
+            DebugLog.Write($"AddTorrentFiles EXCEPTION: {ex}");
+            _log.Error(LocalizationService.T("Log.AddFilesError", ex.Message));
+        }
     }
 
     private async void AddMediaFiles()
@@ -154,7 +158,11 @@ public class SourcesViewModel : ViewModelBase
         };
         if (dialog.ShowDialog() != true) return;
         try { await AddMediaFilesAsync(dialog.FileNames); }
-        catch (Exception ex) { DebugLog.Write($"AddMediaFiles EXCEPTION: {ex}"); }
+        catch (Exception ex)
+        {
+            DebugLog.Write($"AddMediaFiles EXCEPTION: {ex}");
+            _log.Error(LocalizationService.T("Log.AddFilesError", ex.Message));
+        }
     }
 
     private async Task AddFolderAsync(string path, SourceType type)

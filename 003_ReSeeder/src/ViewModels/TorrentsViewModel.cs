@@ -189,7 +189,7 @@ public class TorrentsViewModel : ViewModelBase
 
         await _main.ResetMediaMatchForTorrentsAsync(toRemove);
 
-        _db.SaveUploadStatsForTorrentsAsync(toRemove);
+        await _db.SaveUploadStatsForTorrentsAsync(toRemove);
 
         foreach (var t in toRemove)
         {

@@ -117,6 +117,8 @@ public static class BencodeParser
         int length = int.Parse(lengthStr);
 
         index = colonPos + 1; // move past ':'
+        if (length > data.Length - index)
+            throw new FormatException($"Byte string length {length} at position {index} exceeds the data.");
 
         var result = new byte[length];
         Array.Copy(data, index, result, 0, length);

@@ -155,7 +155,7 @@ public class FileHashService
                 msCompute += swCompute.ElapsedMilliseconds;
                 totalBytesHashed += Math.Min(fi.Length, 32L * 1024 * 1024);
 
-                if (token.IsCancellationRequested) break;
+                if (token.IsCancellationRequested) { FilesCompleted--; break; }
 
                 // Track DateModified for incremental scanning
                 mf.DateModified = fi.LastWriteTimeUtc;
@@ -170,6 +170,7 @@ public class FileHashService
             }
             catch (OperationCanceledException)
             {
+                FilesCompleted--; // the file in progress was not finished
                 break;
             }
             catch (Exception ex)
@@ -180,7 +181,7 @@ public class FileHashService
 
         if (token.IsCancellationRequested)
         {
-            _log.Warn(LocalizationService.T("Log.HashingInterrupted", FilesCompleted - 1, needHash.Count));
+            _log.Warn(LocalizationService.T("Log.HashingInterrupted", FilesCompleted, needHash.Count));
         }
         else
         {

@@ -78,7 +78,10 @@ public static class TrackerRegistry
             var json = JsonSerializer.Serialize(_entries, opts);
             File.WriteAllText(_jsonPath, json);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            DebugLog.Write($"[TrackerRegistry] Save failed: {ex.Message}");
+        }
     }
 
     /// <summary>

@@ -282,7 +282,7 @@ public sealed class SeedingService : IDisposable
         lock (_lock)
         {
             if (_diagnosticsTimer != null) return;
-            _diagnosticsTimer = new System.Threading.Timer(_ => LogSessionDiagnostics(), null,
+            _diagnosticsTimer = new System.Threading.Timer(_ => { lock (_lock) if (_diagnosticsTimer != null) LogSessionDiagnostics(); }, null,
                 TimeSpan.FromSeconds(firstDelaySeconds), TimeSpan.FromSeconds(intervalSeconds));
         }
         DebugLog.Write($"[SEED] Periodic diagnostics: first {firstDelaySeconds}s, every {intervalSeconds}s");
