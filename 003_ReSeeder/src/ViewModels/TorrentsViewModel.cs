@@ -194,7 +194,7 @@ public class TorrentsViewModel : ViewModelBase
         foreach (var t in toRemove)
         {
             AllTorrents.Remove(t);
-            if (t.Id > 0) _db.DeleteTorrentFileAsync(t.Id);
+            if (t.Id > 0) await _db.DeleteTorrentFileAsync(t.Id);
         }
 
         SelectedTorrents.Clear();
