@@ -97,10 +97,9 @@ namespace LibtorrentDotNet
 
             this.infoHash = infoHash;
             cachedHashCode = infoHash.GetHashCode();
-            GC.KeepAlive(this);
         }
 
-        public sealed override string ToString()
+        public override string ToString()
         {
             return infoHash;
         }
@@ -119,21 +118,18 @@ namespace LibtorrentDotNet
             return !(left == right);
         }
 
-        public sealed override bool Equals(object obj)
+        public override bool Equals(object obj)
         {
             if (obj == null || GetType() != obj.GetType())
             {
-                GC.KeepAlive(this);
                 return false;
             }
 
             var other = (TorrentId)obj;
-            bool result = infoHash == other.infoHash;
-            GC.KeepAlive(this);
-            return result;
+            return infoHash == other.infoHash;
         }
 
-        public sealed override int GetHashCode()
+        public override int GetHashCode()
         {
             return cachedHashCode;
         }
