@@ -250,7 +250,7 @@ public class MainViewModel : ViewModelBase
 
     public string ActivePageTag { get => _activePageTag; set => SetField(ref _activePageTag, value); }
 
-    // B4: Toolbar state (state-based, not ButtonClicked)
+    // Toolbar state (state-based)
     private bool _matchCancelRequested;
     private CancellationTokenSource? _seedingCts;
     private bool _seedingTickRunning; // guards against overlapping timer ticks
@@ -293,10 +293,10 @@ public class MainViewModel : ViewModelBase
 
     public string AppVersion => "v." + ManifestService.LoadLocal().App.Version;
 
-    // P3-4: Login button text
+    // Login button text
     public string LoginButtonText { get => _loginButtonText; set => SetField(ref _loginButtonText, value); }
 
-    // B4: Commands
+    // Commands
     public ICommand MatchCommand { get; }
     public ICommand SeedCommand { get; }
     public ICommand PauseCommand { get; }
@@ -323,7 +323,7 @@ public class MainViewModel : ViewModelBase
         SettingsVm = new SettingsViewModel(log, db, settings, this);
         AboutVm = new AboutViewModel();
 
-        // B4: Initialize commands
+        // Initialize commands
         MatchCommand = new RelayCommand(ExecuteMatch);
         SeedCommand = new RelayCommand(ExecuteSeed);
         PauseCommand = new RelayCommand(ExecutePause);
@@ -450,7 +450,7 @@ public class MainViewModel : ViewModelBase
         DebugLog.Write("LoadDataAsync END");
     }
 
-    // B4: Button handlers (state-based, no ButtonClicked)
+    // Button handlers (state-based)
     private void ExecuteLogin()
     {
         _log.Info(LocalizationService.T("Log.LoginNotImplemented"));
@@ -742,7 +742,7 @@ public class MainViewModel : ViewModelBase
             NotifySeedingButtons();
             RefreshAll();
 
-            // P4-1: Log diagnostics after seeding starts
+            // Log diagnostics after seeding starts
             App.SeedingService.LogSessionDiagnostics();
             App.SeedingService.StartPeriodicDiagnostics(30, 60);
         }
@@ -1209,13 +1209,13 @@ public class MainViewModel : ViewModelBase
     {
         CanMatch = SourcesVm.TorrentFolders.Count > 0 || SourcesVm.MediaFolders.Count > 0 || TorrentsVm.AllTorrents.Count > 0 || MediaVm.AllMediaFiles.Count > 0;
 
-        // B4: Compute button states from current data (state-based)
+        // Compute button states from current data (state-based)
         // Check whether torrents matching page selection can be seeded
         var selected = GetSelectedMatchedTorrents();
         CanSeed = selected.Count > 0
             || TorrentsVm.AllTorrents.Any(t => t.MatchStatus == MatchStatus.Matched && !string.IsNullOrEmpty(t.InfoHash) && !App.SeedingService.IsSeeding(t.InfoHash!));
 
-        // B4: Can pause if any selected (or all) are currently seeding
+        // Can pause if any selected (or all) are currently seeding
         CanPause = selected.Any(t => t.SeedingStatus == SeedingStatus.Seeding || t.SeedingStatus == SeedingStatus.Checking)
                    || SeedingVm.HasActiveSeeds;
 

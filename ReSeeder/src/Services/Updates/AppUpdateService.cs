@@ -11,7 +11,7 @@ using ReSeeder.Services.Logging;
 namespace ReSeeder.Services.Updates;
 
 // =============================================================================
-// §6.3 — Обновление ReSeeder.exe через внешний Updater.exe.
+// Обновление ReSeeder.exe через внешний Updater.exe.
 // Полный цикл: скачать ZIP → распаковать в updates/extracted → запустить Updater → выйти.
 // Updater запускается из updates/ (не из InstallRoot), чтобы разблокировать удаление updates/.
 // Application.Current.Shutdown() делегируется вызывающему (MainWindow).

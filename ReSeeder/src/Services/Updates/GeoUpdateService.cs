@@ -9,7 +9,7 @@ using ReSeeder.Services.Logging;
 namespace ReSeeder.Services.Updates;
 
 // =============================================================================
-// §6.2 — Обновление GeoLite2 баз.
+// Обновление GeoLite2 баз.
 // Хранение: <папка приложения>\data\geolite2_data.txt + .mmdb файлы.
 // Загрузка: через <file>.tmp → удаление старого файла → переименование.
 // !! data/ живёт РЯДОМ с exe, НЕ в %APPDATA%\ReSeeder\data !!
