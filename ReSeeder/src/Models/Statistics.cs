@@ -21,6 +21,6 @@ public class Statistics
     public string? TopTrackerName { get; set; }
     public long TotalMediaSize { get; set; }
     public int SeedingPort { get; set; }
-    public string MonoTorrentVersion { get; set; } = "";
+    public string LibtorrentVersion { get; set; } = "";
     public List<string> DisksUsed { get; set; } = [];
 }

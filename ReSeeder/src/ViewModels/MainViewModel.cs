@@ -863,7 +863,7 @@ public class MainViewModel : ViewModelBase
         var mediaById = MediaVm.AllMediaFiles.ToDictionary(m => m.Id);
         var torrentById = TorrentsVm.AllTorrents.ToDictionary(t => t.Id);
 
-        void Log(string text)
+        void ShowProgress(string text)
         {
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -875,16 +875,16 @@ public class MainViewModel : ViewModelBase
 
         // Offload the heavy DB query + matching logic to a background thread.
         // Only DB writes use await — all in-memory updates are direct.
-        var (mMediaIds, mTorrentIds) = await Task.Run(async () =>
+        var (matchedMediaIds, matchedTorrentIds) = await Task.Run(async () =>
         {
-            Log(LocalizationService.T("Progress.LoadingMatches"));
+            ShowProgress(LocalizationService.T("Progress.LoadingMatches"));
             var matches = await _db.GetMatchesWithTorrentInfoAsync();
             DebugLog.Write($"GetMatchesWithTorrentInfoAsync done: {matches.Count} matches");
 
-            var mMediaIds = new HashSet<long>();
-            var mTorrentIds = new HashSet<long>();
+            var matchedMediaIds = new HashSet<long>();
+            var matchedTorrentIds = new HashSet<long>();
 
-            Log(LocalizationService.T("Progress.ApplyingMatches", 0, matches.Count));
+            ShowProgress(LocalizationService.T("Progress.ApplyingMatches", 0, matches.Count));
             var processed = 0;
             foreach (var (mediaFileId, contentId, torrentFileId, trackerName, torrentFileName, originalName) in matches)
             {
@@ -895,7 +895,7 @@ public class MainViewModel : ViewModelBase
                     media.TrackerName = trackerName;
                     media.TorrentFileName = torrentFileName;
                     media.OriginalName = originalName;
-                    mMediaIds.Add(mediaFileId);
+                    matchedMediaIds.Add(mediaFileId);
                     await _db.UpdateMediaFileMatchInfoAsync(media.Id, MatchStatus.Matched, torrentFileId, originalName, trackerName, torrentFileName);
                 }
                 if (torrentById.TryGetValue(torrentFileId, out var torrent))
@@ -907,7 +907,7 @@ public class MainViewModel : ViewModelBase
                     }
                     if (torrent.SeedingStatus == SeedingStatus.None)
                         torrent.SeedingStatus = SeedingStatus.Paused;
-                    mTorrentIds.Add(torrentFileId);
+                    matchedTorrentIds.Add(torrentFileId);
 
                     var content = torrent.Contents.FirstOrDefault(c => c.Id == contentId);
                     if (content != null && media != null && content.MatchedMediaPath != media.FilePath)
@@ -919,24 +919,24 @@ public class MainViewModel : ViewModelBase
 
                 if (++processed % 50 == 0)
                 {
-                    Log(LocalizationService.T("Progress.ApplyingMatches", processed, matches.Count));
+                    ShowProgress(LocalizationService.T("Progress.ApplyingMatches", processed, matches.Count));
                 }
             }
 
             // Resolve matched torrents so columns show real paths
-            Log(LocalizationService.T("Progress.ResolvingPaths"));
-            foreach (var tId in mTorrentIds)
+            ShowProgress(LocalizationService.T("Progress.ResolvingPaths"));
+            foreach (var tId in matchedTorrentIds)
             {
                 if (torrentById.TryGetValue(tId, out var t))
                 {
-                    var distinctMedia = t.Contents.Where(c => c.IsMatched).Select(c => Path.GetDirectoryName(c.MatchedMediaPath!)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                    if (distinctMedia.Count == 1)
+                    var mediaDirs = t.Contents.Where(c => c.IsMatched).Select(c => Path.GetDirectoryName(c.MatchedMediaPath!)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                    if (mediaDirs.Count == 1)
                     {
-                        t.MatchedMediaPath = distinctMedia[0];
+                        t.MatchedMediaPath = mediaDirs[0];
                     }
-                    else if (distinctMedia.Count > 1)
+                    else if (mediaDirs.Count > 1)
                     {
-                        t.MatchedMediaPath = GetCommonParentPath(distinctMedia);
+                        t.MatchedMediaPath = GetCommonParentPath(mediaDirs);
                     }
                     else
                     {
@@ -950,7 +950,7 @@ public class MainViewModel : ViewModelBase
                 int skippedNoHash = 0, skippedAlreadyNone = 0, skippedMatched = 0, resetToNone = 0;
                 foreach (var media in mediaById.Values)
                 {
-                    if (mMediaIds.Contains(media.Id))
+                    if (matchedMediaIds.Contains(media.Id))
                     {
                         skippedMatched++;
                         continue;
@@ -980,7 +980,7 @@ public class MainViewModel : ViewModelBase
                 var unmatchedTorrents = new List<TorrentFile>();
                 foreach (var torrent in torrentById.Values)
                 {
-                    if (!mTorrentIds.Contains(torrent.Id) && torrent.MatchStatus != MatchStatus.None)
+                    if (!matchedTorrentIds.Contains(torrent.Id) && torrent.MatchStatus != MatchStatus.None)
                     {
                         torrent.MatchStatus = MatchStatus.None;
                         torrent.SeedingStatus = SeedingStatus.None;
@@ -992,18 +992,18 @@ public class MainViewModel : ViewModelBase
                 foreach (var t in unmatchedTorrents)
                     App.HardlinkService.RemoveForTorrent(t);
             }
-            return (mMediaIds, mTorrentIds);
+            return (matchedMediaIds, matchedTorrentIds);
         });
 
-        if (resetUnmatched && mTorrentIds.Count > 0)
+        if (resetUnmatched && matchedTorrentIds.Count > 0)
         {
-            Log(LocalizationService.T("Progress.Hardlinks", 0, mTorrentIds.Count));
+            ShowProgress(LocalizationService.T("Progress.Hardlinks", 0, matchedTorrentIds.Count));
             await Task.Run(() =>
             {
                 int done = 0, created = 0, skipped = 0;
-                var total = mTorrentIds.Count;
+                var total = matchedTorrentIds.Count;
 
-                foreach (var tId in mTorrentIds)
+                foreach (var tId in matchedTorrentIds)
                 {
                     if (_matchCancelRequested) break;
                     if (torrentById.TryGetValue(tId, out var torrent))

@@ -79,12 +79,12 @@ public class TorrentsViewModel : ViewModelBase
 
         if (!string.IsNullOrWhiteSpace(_searchText))
         {
-            string lq = _searchText.Trim();
+            string term = _searchText.Trim();
             q = q.Where(t =>
-                t.FileName.Contains(lq, StringComparison.OrdinalIgnoreCase) ||
-                (t.MatchedMediaPath ?? "").Contains(lq, StringComparison.OrdinalIgnoreCase) ||
-                (t.TrackerName ?? "").Contains(lq, StringComparison.OrdinalIgnoreCase) ||
-                (t.InfoHash ?? "").Contains(lq, StringComparison.OrdinalIgnoreCase));
+                t.FileName.Contains(term, StringComparison.OrdinalIgnoreCase) ||
+                (t.MatchedMediaPath ?? "").Contains(term, StringComparison.OrdinalIgnoreCase) ||
+                (t.TrackerName ?? "").Contains(term, StringComparison.OrdinalIgnoreCase) ||
+                (t.InfoHash ?? "").Contains(term, StringComparison.OrdinalIgnoreCase));
         }
 
         return q.ToList();

@@ -37,10 +37,10 @@ public static class DebugLog
         var ms = Environment.TickCount - _startTick;
         var threadId = Environment.CurrentManagedThreadId;
         var fileName = Path.GetFileNameWithoutExtension(file);
-        var line2 = $"[{ms,8}ms] T{threadId,3} | {fileName}.{caller}:{line} | {message}";
+        var entry = $"[{ms,8}ms] T{threadId,3} | {fileName}.{caller}:{line} | {message}";
         lock (_lock)
         {
-            try { File.AppendAllText(_path, line2 + Environment.NewLine); }
+            try { File.AppendAllText(_path, entry + Environment.NewLine); }
             catch { }
         }
     }

@@ -39,7 +39,7 @@ public class LogService
         Application.Current?.Dispatcher.BeginInvoke(Entries.Clear);
     }
 
-    /// <summary>Экспорт всех записей logcat'а в текстовом формате.</summary>
+    /// <summary>Экспорт всех записей журнала в текстовом формате.</summary>
     public string ExportText()
     {
         return string.Join(Environment.NewLine,
