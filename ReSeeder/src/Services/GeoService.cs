@@ -86,7 +86,7 @@ public sealed class GeoService : IDisposable
     /// </summary>
     public (string Country, string City, string Isp) Lookup(string ip)
     {
-        if (!_initialized) Initialize(Services.ServiceLocator.Log ?? null!);
+        if (!_initialized) Initialize(Services.ServiceLocator.Log!);
 
         string country = "";
         string city    = "";

@@ -83,11 +83,9 @@ public class SettingsService
         var trayVal = await _db.GetSettingAsync("MinimizeToTray");
         MinimizeToTray = trayVal == "true";
 
-        var lastTorrent = await _db.GetSettingAsync("LastTorrentPath");
-        LastTorrentPath = lastTorrent;
+        LastTorrentPath = await _db.GetSettingAsync("LastTorrentPath");
 
-        var lastMedia = await _db.GetSettingAsync("LastMediaPath");
-        LastMediaPath = lastMedia;
+        LastMediaPath = await _db.GetSettingAsync("LastMediaPath");
 
         var trackersVersion = await _db.GetSettingAsync("TrackersVersion");
         TrackersVersion = int.TryParse(trackersVersion, out var tv) ? tv : 0;

@@ -153,7 +153,7 @@ public class FileHashService
                 var swCompute = Stopwatch.StartNew();
                 await ComputeAllHashesAsync(mf, fi, token);
                 msCompute += swCompute.ElapsedMilliseconds;
-                totalBytesHashed += Math.Min(fi.Length, 32L * 1024 * 1024);
+                totalBytesHashed += Math.Min(fi.Length, MaxReadSize);
 
                 if (token.IsCancellationRequested) { FilesCompleted--; break; }
 

@@ -189,34 +189,34 @@ namespace ReSeeder.Services.Scanning
         private static void SkipBencodeElement(byte[] data, ref int index)
         {
             byte b = data[index];
-            if (b == (byte)'d')
+            if (b == 'd')
             {
                 index++; // skip 'd'
-                while (index < data.Length && data[index] != (byte)'e')
+                while (index < data.Length && data[index] != 'e')
                 {
                     SkipBencodeElement(data, ref index); // key
                     SkipBencodeElement(data, ref index); // value
                 }
                 index++; // skip 'e'
             }
-            else if (b == (byte)'l')
+            else if (b == 'l')
             {
                 index++; // skip 'l'
-                while (index < data.Length && data[index] != (byte)'e')
+                while (index < data.Length && data[index] != 'e')
                     SkipBencodeElement(data, ref index);
                 index++; // skip 'e'
             }
-            else if (b == (byte)'i')
+            else if (b == 'i')
             {
                 index++; // skip 'i'
-                while (index < data.Length && data[index] != (byte)'e') index++;
+                while (index < data.Length && data[index] != 'e') index++;
                 index++; // skip 'e'
             }
-            else if (b >= (byte)'0' && b <= (byte)'9')
+            else if (b >= '0' && b <= '9')
             {
                 // Length-prefixed string: <length>:<bytes>
                 int colon = index;
-                while (colon < data.Length && data[colon] != (byte)':') colon++;
+                while (colon < data.Length && data[colon] != ':') colon++;
                 int len = int.Parse(System.Text.Encoding.ASCII.GetString(data, index, colon - index));
                 index = colon + 1 + len;
             }
@@ -233,11 +233,11 @@ namespace ReSeeder.Services.Scanning
             try
             {
                 var uri = new Uri(announce);
-                var trackerDef = TrackerRegistry.Resolve(uri.Host);
-                if (trackerDef == "") return; // DHT-only, skip
+                var trackerName = TrackerRegistry.Resolve(uri.Host);
+                if (trackerName == "") return; // DHT-only, skip
 
                 torrent.TrackerUrl = announce;
-                torrent.TrackerName = trackerDef;
+                torrent.TrackerName = trackerName;
 
                 // Extract passkey
                 var passkey = ExtractPasskey(announce);

@@ -112,8 +112,7 @@ public static class ManifestService
         try
         {
             var raw = await _http.GetStringAsync(ManifestUrl, ct);
-            var m = JsonSerializer.Deserialize<Manifest>(raw);
-            return m;
+            return JsonSerializer.Deserialize<Manifest>(raw);
         }
         catch (Exception ex)
         {

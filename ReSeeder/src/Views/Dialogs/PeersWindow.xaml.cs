@@ -140,7 +140,7 @@ public partial class PeersWindow : Wpf.Ui.Controls.FluentWindow
     {
         AllPeers.Clear();
         var peers = _searchText == null
-            ? (IEnumerable<PeerEntry>)_allPeersUnfiltered
+            ? _allPeersUnfiltered
             : _allPeersUnfiltered.Where(p =>
                 p.IpAddress.Contains(_searchText, StringComparison.OrdinalIgnoreCase) ||
                 p.Country.Contains(_searchText, StringComparison.OrdinalIgnoreCase) ||
